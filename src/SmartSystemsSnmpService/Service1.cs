@@ -308,15 +308,13 @@ namespace SmartSystemsSnmpService
 				// timeout of 10 gives a deadline 10 seconds out, with at most about 20 quick
 				// failures at 500 ms apart.
 				DateTime quitConnectingTime = DateTime.Now + new TimeSpan(0,0,(int)connectionTimeout); 
-				while (DateTime.Now < quitConnectingTime) 
+				do 
 				{
 					returnCode = ssApi.Connect(connectionTimeout);
 					if (returnCode == 0)
 						break;
 					System.Threading.Thread.Sleep(500);
-				}
-				// If the deadline passes before the first try, returnCode keeps its starting 0 and
-				// the path is taken as connected.
+				} while (DateTime.Now < quitConnectingTime);
 				if(returnCode == 0) 
 				{ 
 					writeEntryToLog("Successfully connected to IQueue.", EventLogEntryType.Information); 
@@ -969,11 +967,10 @@ namespace SmartSystemsSnmpService
  
         public void OnDeviceRemove(string queueName, int lanID) 
         { 
-            // Only a leading SS_Client is meant, but Replace strips every occurrence of it in the
-            // name.
+            // Only a leading SS_Client is stripped.
             if(queueName.StartsWith(DEFAULT_CLIENT_NAME)) 
             {                 
-                queueName = queueName.Replace(DEFAULT_CLIENT_NAME, String.Empty); 
+                queueName = queueName.Substring(DEFAULT_CLIENT_NAME.Length); 
             } 
             // The loop breaks right after removing an entry, so the key collection is not
             // enumerated again once it has changed.

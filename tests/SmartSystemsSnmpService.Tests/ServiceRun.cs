@@ -1,0 +1,86 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Reflection;
+using System.Threading;
+using Intermec.DeviceManagement.SmartSystem;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SmartSystemsSnmpService.Tests
+{
+	/// <summary>
+	/// The service started and stopped as mono-service does, in the folder that holds
+	/// devicetypes.xml and the handler, and a console client of the queue that receives what the
+	/// service publishes to SS_ASSET_GROUP.
+	/// </summary>
+	public sealed class ServiceRun : IDisposable
+	{
+		public const string Group = "SS_ASSET_GROUP";
+		public readonly Service1 Service = new Service1();
+		public readonly SS_ApiEx Console;
+		// Each message the console received, as { deviceName, eventData }.
+		public readonly ArrayList Received = ArrayList.Synchronized(new ArrayList());
+
+		public ServiceRun()
+		{
+			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+			Console = new SS_ApiEx("SS_Console", null, (deviceName, componentName, msgId, action, eventData, obj) => Received.Add(new string[] { deviceName, eventData }));
+			Console.Connect(1);
+			Console.RegisterGroup(Group);
+			Call("OnStart", new object[] { new string[0] });
+			// The start is done once the handler's events are hooked up.
+			if (!WaitFor(() => Handler != null && Handler.GetType().GetField("DeviceRemoved", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Handler) != null))
+			{
+				Dispose();
+				throw new TimeoutException("The service did not finish its start.");
+			}
+		}
+
+		public object Handler
+		{
+			get { return ((Hashtable)Field("deviceTypeHash"))["DeviceHandler.SnmpDeviceHandler"]; }
+		}
+
+		public SS_ApiEx ServiceApi
+		{
+			get { return (SS_ApiEx)Field("ssApi"); }
+		}
+
+		public string LastMessage
+		{
+			get { return ((string[])Received[Received.Count - 1])[1]; }
+		}
+
+		public object Call(string method, params object[] args)
+		{
+			return typeof(Service1).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Service, args);
+		}
+
+		public object Field(string name)
+		{
+			return typeof(Service1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Service);
+		}
+
+		public static bool WaitFor(Func<bool> condition)
+		{
+			for (DateTime deadline = DateTime.Now.AddSeconds(30); !condition(); Thread.Sleep(50))
+			{
+				if (DateTime.Now > deadline)
+					return false;
+			}
+			return true;
+		}
+
+		public static void Run(string program, string arguments)
+		{
+			Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false }).WaitForExit();
+		}
+
+		public void Dispose()
+		{
+			Call("OnStop");
+			Console.Disconnect();
+		}
+	}
+}
