@@ -48,12 +48,10 @@ namespace uk.co.westhawk.snmp.stack
 	}
 
 	/// <summary>
-	/// An agent at host:port, spoken to over a UDP socket of its own.
+	/// An agent at host:port. This context only decodes the traps that it is handed.
 	/// </summary>
 	public class SnmpContext
 	{
-		private readonly UdpClient socket = new UdpClient();
-
 		public SnmpContext(string host, int port)
 		{
 			Host = host;
@@ -64,23 +62,6 @@ namespace uk.co.westhawk.snmp.stack
 		public string Host { get; private set; }
 		public int Port { get; private set; }
 		public string Community { get; set; }
-
-		internal void Send(byte[] message)
-		{
-			socket.Send(message, message.Length, Host, Port);
-		}
-
-		/// <summary>
-		/// The next datagram that arrives before the deadline, or null.
-		/// </summary>
-		internal byte[] Receive(DateTime deadline)
-		{
-			int wait = (int)(deadline - DateTime.Now).TotalMilliseconds;
-			if (wait <= 0 || !socket.Client.Poll(wait * 1000, SelectMode.SelectRead))
-				return null;
-			IPEndPoint sender = null;
-			return socket.Receive(ref sender);
-		}
 
 		/// <summary>
 		/// Decodes an SNMPv1 Trap-PDU into a TrapPduv1 and an SNMPv2c trap into a Pdu.
@@ -113,16 +94,42 @@ namespace uk.co.westhawk.snmp.stack
 			throw new FormatException("The message is neither an SNMPv1 nor an SNMPv2c trap.");
 		}
 
-		public void destroy()
+		public virtual void destroy()
 		{
-			socket.Close();
 		}
 	}
 
+	/// <summary>
+	/// An agent at host:port, spoken to over a UDP socket of its own.
+	/// </summary>
 	public class SnmpContextPool : SnmpContext
 	{
+		private readonly UdpClient socket = new UdpClient();
+
 		public SnmpContextPool(string host, int port) : base(host, port)
 		{
+		}
+
+		internal void Send(byte[] message)
+		{
+			socket.Send(message, message.Length, Host, Port);
+		}
+
+		/// <summary>
+		/// The next datagram that arrives before the deadline, or null.
+		/// </summary>
+		internal byte[] Receive(DateTime deadline)
+		{
+			int wait = (int)(deadline - DateTime.Now).TotalMilliseconds;
+			if (wait <= 0 || !socket.Client.Poll(wait * 1000, SelectMode.SelectRead))
+				return null;
+			IPEndPoint sender = null;
+			return socket.Receive(ref sender);
+		}
+
+		public override void destroy()
+		{
+			socket.Close();
 		}
 	}
 
