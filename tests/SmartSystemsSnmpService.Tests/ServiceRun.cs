@@ -30,7 +30,7 @@ namespace SmartSystemsSnmpService.Tests
 			Console.RegisterGroup(Group);
 			Call("OnStart", new object[] { new string[0] });
 			// The start is done once the handler's events are hooked up.
-			if (!WaitFor(() => Handler != null && Handler.GetType().GetField("DeviceRemoved", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Handler) != null))
+			if (!WaitFor(() => Handler != null && HandlerField("DeviceRemoved") != null))
 			{
 				Dispose();
 				throw new TimeoutException("The service did not finish its start.");
@@ -60,6 +60,11 @@ namespace SmartSystemsSnmpService.Tests
 		public object Field(string name)
 		{
 			return typeof(Service1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Service);
+		}
+
+		public object HandlerField(string name)
+		{
+			return Handler.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Handler);
 		}
 
 		public static bool WaitFor(Func<bool> condition)

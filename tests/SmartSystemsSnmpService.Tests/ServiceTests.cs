@@ -157,7 +157,7 @@ namespace SmartSystemsSnmpService.Tests
 
 					CRegisterNotificationsClass.AnnounceDeviceRemove("SS_Client" + name, 1);
 					Assert.Empty((Hashtable)run.Field("deviceHash"));
-					Assert.Empty((Hashtable)run.Handler.GetType().GetField("devices", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(run.Handler));
+					Assert.Empty((Hashtable)run.HandlerField("devices"));
 					Assert.NotEqual(0u, run.Console.DoAction(name, "Notify", "<Refresh/>", "SS_Client"));
 
 					run.Console.SetEvent("SS_DISCOVER", "1");
