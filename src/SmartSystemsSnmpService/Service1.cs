@@ -50,7 +50,7 @@ namespace SmartSystemsSnmpService
 
 		private Intermec.DeviceManagement.SmartSystem.SS_ApiEx ssApi; 
 
-		private ArrayList aliasList= new ArrayList(); 
+		private ArrayList aliasList= ArrayList.Synchronized(new ArrayList()); 
 		private ArrayList deviceTypeList = new ArrayList(); 
 
 		private	static EventLog eventLog; 
@@ -148,15 +148,14 @@ namespace SmartSystemsSnmpService
 		protected override void OnStart(string[] args) 
 		{ 
 			// This runs before devicetypes.xml and handler assemblies are loaded by relative path,
-			// so they resolve against RootPath. If the key is missing, the service's default
-			// working directory stays in effect.
+			// so they resolve against RootPath. If the key or its RootPath value is missing, the
+			// service's default working directory stays in effect.
 			specifyCorrectWorkingDirectory(); 
 			// Startup runs on a thread-pool thread so OnStart returns at once and the service
 			// control manager does not time out during the connect retry loop. Exceptions from
-			// that thread end up in an empty callback that never calls EndInvoke, so they are only
-			// seen through the log.
+			// that thread reach the callback through EndInvoke, which logs them.
 			StartupTasksDelegate del = new StartupTasksDelegate(this.kickoffStartupTasks);
-			del.BeginInvoke(new AsyncCallback(connCallback), null);
+			del.BeginInvoke(new AsyncCallback(connCallback), del);
 		} 
 
 		/// <summary> 
@@ -182,6 +181,14 @@ namespace SmartSystemsSnmpService
 
 		private void connCallback(IAsyncResult ar) 
 		{ 
+			try 
+			{ 
+				((StartupTasksDelegate) ar.AsyncState).EndInvoke(ar); 
+			} 
+			catch(System.Exception exc) 
+			{ 
+				writeEntryToLog(exc.GetType() + " during startup tasks.\n" + exc, EventLogEntryType.Error); 
+			} 
 		} 
 
 
@@ -584,9 +591,11 @@ namespace SmartSystemsSnmpService
 		private void handleMessageForDevice(string device, string message) 
 		{ 
 			writeEntryToLog(device + " has received a message:\n" + message, EventLogEntryType.Information); 
-			foreach (string IPAddress in deviceHash.Keys) 
+			// A copy is enumerated, since trap and handler threads add and remove devices.
+			Hashtable devices = (Hashtable) deviceHash.Clone(); 
+			foreach (string IPAddress in devices.Keys) 
 			{ 
-				IDictionary deviceDescriptor = (IDictionary) deviceHash[IPAddress]; 
+				IDictionary deviceDescriptor = (IDictionary) devices[IPAddress]; 
 				// Devices are matched by queue name, not IP. Every descriptor with that name is
 				// refreshed.
 				if ((string) deviceDescriptor[identityQueueNameKey] == device) 
@@ -607,10 +616,9 @@ namespace SmartSystemsSnmpService
 		private string generateAssetMessage(string type, string family, string model, string hardwareConfiguration, string uniqueId, string iqQueueName, string iqCoreName, int state, string reason, DateTime time, string ipAddress) 
 		{ 
 			string msg; 
-			// Values are inserted without XML escaping, so a reason or identity value containing
-			// markup changes the message structure. The time uses a fixed yyyy/MM/dd HH:mm:ss
-			// format, for example 2000/01/31 13:05:09.
-			msg = "<Subsystem Name=\"SS_Client\">\r\n\t<Group Name=\"Ready-to-Work\">\r\n\t\t<Field Name=\"State\">" + state + "</Field>\r\n\t\t<Field Name=\"Reason\">" + reason + "</Field>\r\n\t\t<Field Name=\"Time\">" + time.ToString("yyyy/MM/dd HH:mm:ss") + "</Field>\r\n\t</Group>\r\n\t<Group Name=\"Identity\">\r\n\t\t<Field Name=\"Type\">" + type + "</Field>\r\n\t\t<Field Name=\"Family\">" + family + "</Field>\r\n\t\t<Field Name=\"Model\">" + model + "</Field>\r\n\t\t<Field Name=\"HardwareConfiguration\">" + hardwareConfiguration + "</Field>\r\n\t\t<Field Name=\"UniqueId\">" + uniqueId + "</Field>\r\n\t\t<Field Name=\"IqQueueName\">" + iqQueueName + "</Field>\r\n\t\t<Field Name=\"IqCoreName\">" + iqCoreName + "</Field>\r\n        <Field Name=\"IPAddress\">" + ipAddress + "</Field>\r\n\t</Group>\r\n</Subsystem>"; 
+			// Values are XML-escaped, so a reason or identity value containing markup stays text.
+			// The time uses a fixed yyyy/MM/dd HH:mm:ss format, for example 2000/01/31 13:05:09.
+			msg = "<Subsystem Name=\"SS_Client\">\r\n\t<Group Name=\"Ready-to-Work\">\r\n\t\t<Field Name=\"State\">" + state + "</Field>\r\n\t\t<Field Name=\"Reason\">" + System.Security.SecurityElement.Escape(reason) + "</Field>\r\n\t\t<Field Name=\"Time\">" + time.ToString("yyyy/MM/dd HH:mm:ss") + "</Field>\r\n\t</Group>\r\n\t<Group Name=\"Identity\">\r\n\t\t<Field Name=\"Type\">" + System.Security.SecurityElement.Escape(type) + "</Field>\r\n\t\t<Field Name=\"Family\">" + System.Security.SecurityElement.Escape(family) + "</Field>\r\n\t\t<Field Name=\"Model\">" + System.Security.SecurityElement.Escape(model) + "</Field>\r\n\t\t<Field Name=\"HardwareConfiguration\">" + System.Security.SecurityElement.Escape(hardwareConfiguration) + "</Field>\r\n\t\t<Field Name=\"UniqueId\">" + System.Security.SecurityElement.Escape(uniqueId) + "</Field>\r\n\t\t<Field Name=\"IqQueueName\">" + System.Security.SecurityElement.Escape(iqQueueName) + "</Field>\r\n\t\t<Field Name=\"IqCoreName\">" + System.Security.SecurityElement.Escape(iqCoreName) + "</Field>\r\n        <Field Name=\"IPAddress\">" + System.Security.SecurityElement.Escape(ipAddress) + "</Field>\r\n\t</Group>\r\n</Subsystem>"; 
 			return msg; 
 		} 
 
@@ -700,11 +708,14 @@ namespace SmartSystemsSnmpService
 
 		private void stopSnmpCode()
 		{
-			// Each device's handler tears down its own state before trap listening stops.
-			foreach (string key in deviceHash.Keys)
+			// Each device's handler tears down its own state before trap listening stops. A copy is
+			// enumerated, and a device kept after Inhibit SNMP has no handler.
+			Hashtable devices = (Hashtable) deviceHash.Clone();
+			foreach (string key in devices.Keys)
 			{
-				IDictionary deviceDescriptor = (IDictionary) deviceHash[key];
-				((com.intermec.SmartSystem.ShimHandlerInterface) deviceDescriptor["HandlerObject"]).TeardownDevice(deviceDescriptor);
+				IDictionary deviceDescriptor = (IDictionary) devices[key];
+				if (deviceDescriptor["HandlerObject"] != null)
+					((com.intermec.SmartSystem.ShimHandlerInterface) deviceDescriptor["HandlerObject"]).TeardownDevice(deviceDescriptor);
 			}
 			trapHandler.StopListening();
 			if(regObject != null)
@@ -754,11 +765,17 @@ namespace SmartSystemsSnmpService
 		{ 
 			// Check to see if this device is already in the hash -- if so, don't re-add it but call RefreshDevice instead, 
 			// to refresh the Ready To Work status per SMSI-679 
-			if(!deviceHash.Contains(deviceDescriptor["IP Address"])) 
+			// The entry is stored before probing, in one step with the check, so that concurrent
+			// announcements for the same address take the refresh path.
+			bool isNew; 
+			lock (deviceHash.SyncRoot) 
+			{ 
+				isNew = !deviceHash.Contains(deviceDescriptor["IP Address"]); 
+				if (isNew) 
+					deviceHash[deviceDescriptor["IP Address"]] = deviceDescriptor; 
+			} 
+			if(isNew) 
 			{ // we did not find it - it's new to us 
-				// The entry is stored before probing so that concurrent announcements for the same
-				// address take the refresh path.
-				deviceHash[deviceDescriptor["IP Address"]] = deviceDescriptor; 
 
 				// check to see if snmp is disabled 
 				if(deviceDescriptor.Contains("Inhibit SNMP")) 
@@ -866,9 +883,9 @@ namespace SmartSystemsSnmpService
 			foreach (NETCONLib.INetConnection pCon in pNSM.EnumEveryConnection) 
 			{ 
 				NETCONLib.INetConnectionProps pProps = pNSM.get_NetConnectionProps(pCon); 
-				// Both flags must be set together; a connection that is shared but not firewalled,
-				// or firewalled but not shared, is left alone.
-				if ((pProps.Characteristics & (NCCF_SHARED | NCCF_FIREWALLED)) == (NCCF_SHARED | NCCF_FIREWALLED)) 
+				// A connection that is firewalled or shared is checked; one with neither flag is
+				// left alone.
+				if ((pProps.Characteristics & (NCCF_SHARED | NCCF_FIREWALLED)) != 0) 
 				{ 
 					NETCONLib.tagNETCON_MEDIATYPE UIMediaType; 
 
@@ -939,7 +956,8 @@ namespace SmartSystemsSnmpService
 			if (regKeyClient != null) 
 			{
 				string strCurrentDirectory = (string)regKeyClient.GetValue("RootPath"); 
-				System.IO.Directory.SetCurrentDirectory(strCurrentDirectory); 
+				if (strCurrentDirectory != null) 
+					System.IO.Directory.SetCurrentDirectory(strCurrentDirectory); 
 			}
 		} 
 
@@ -973,10 +991,12 @@ namespace SmartSystemsSnmpService
                 queueName = queueName.Substring(DEFAULT_CLIENT_NAME.Length); 
             } 
             // The loop breaks right after removing an entry, so the key collection is not
-            // enumerated again once it has changed.
-            foreach (string ip in deviceHash.Keys) 
+            // enumerated again once it has changed. A copy is enumerated, since trap and handler
+            // threads add and remove devices.
+            Hashtable devices = (Hashtable) deviceHash.Clone(); 
+            foreach (string ip in devices.Keys) 
             { 
-                IDictionary oldDesc = (IDictionary) deviceHash[ip]; 
+                IDictionary oldDesc = (IDictionary) devices[ip]; 
                 string qName = (string)oldDesc[identityQueueNameKey]; 
                 if(qName != null && qName.Equals(queueName)) 
                 { 

@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Intermec.DeviceManagement.SmartSystem;
@@ -12,7 +14,7 @@ namespace SmartSystemsSnmpService.Tests
 	/// <summary>
 	/// The service started and stopped as mono-service does, in the folder that holds
 	/// devicetypes.xml and the handler, and a console client of the queue that receives what the
-	/// service publishes to SS_ASSET_GROUP.
+	/// service publishes to SS_ASSET_GROUP. The service's event log is kept as files in log/.
 	/// </summary>
 	public sealed class ServiceRun : IDisposable
 	{
@@ -22,7 +24,20 @@ namespace SmartSystemsSnmpService.Tests
 		// Each message the console received, as { deviceName, eventData }.
 		public readonly ArrayList Received = ArrayList.Synchronized(new ArrayList());
 
-		public ServiceRun()
+		static readonly string LogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
+
+		static ServiceRun()
+		{
+			if (Directory.Exists(LogFolder))
+				Directory.Delete(LogFolder, true);
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + LogFolder);
+		}
+
+		public ServiceRun() : this(true)
+		{
+		}
+
+		public ServiceRun(bool waitForStart)
 		{
 			Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 			Console = new SS_ApiEx("SS_Console", null, (deviceName, componentName, msgId, action, eventData, obj) => Received.Add(new string[] { deviceName, eventData }));
@@ -30,7 +45,7 @@ namespace SmartSystemsSnmpService.Tests
 			Console.RegisterGroup(Group);
 			Call("OnStart", new object[] { new string[0] });
 			// The start is done once the handler's events are hooked up.
-			if (!WaitFor(() => Handler != null && HandlerField("DeviceRemoved") != null))
+			if (waitForStart && !WaitFor(() => Handler != null && HandlerField("DeviceRemoved") != null))
 			{
 				Dispose();
 				throw new TimeoutException("The service did not finish its start.");
@@ -75,6 +90,11 @@ namespace SmartSystemsSnmpService.Tests
 					return false;
 			}
 			return true;
+		}
+
+		public static bool Logged(string text)
+		{
+			return Directory.Exists(LogFolder) && Directory.GetFiles(LogFolder, "*.log", SearchOption.AllDirectories).Any(file => File.ReadAllText(file).Contains(text));
 		}
 
 		public static void Run(string program, string arguments)

@@ -32,6 +32,19 @@ namespace SmartSystemsSnmpService.Tests
 				Assert.NotNull(run.Handler);
 				Assert.True(TrapPortBound());
 			}
+
+			// A start that fails after the queue connection is logged.
+			string types = File.ReadAllText("devicetypes.xml");
+			File.WriteAllText("devicetypes.xml", "<devices><printer/></devices>");
+			try
+			{
+				using (new ServiceRun(false))
+					Assert.True(ServiceRun.WaitFor(() => ServiceRun.Logged("Malformed XML input file")));
+			}
+			finally
+			{
+				File.WriteAllText("devicetypes.xml", types);
+			}
 		}
 
 		[Fact]
@@ -175,14 +188,15 @@ namespace SmartSystemsSnmpService.Tests
 		}
 
 		[Fact]
-		public void StartOpensTheSnmpPortsOnSharedFirewalledConnectionsOnly()
+		public void StartOpensTheSnmpPortsOnFirewalledOrSharedConnectionsOnly()
 		{
 			NetConnection open = new NetConnection(0x500, tagNETCON_MEDIATYPE.NCM_LAN, true);
 			NetConnection halfOpen = new NetConnection(0x500, tagNETCON_MEDIATYPE.NCM_LAN, true);
 			halfOpen.AddPortMapping("SNMP", 17, 161, 161, 0, "127.0.0.1", tagICS_TARGETTYPE.ICSTT_IPADDRESS);
 			NetConnection host = new NetConnection(0x500, tagNETCON_MEDIATYPE.NCM_SHAREDACCESSHOST_LAN, true);
-			NetConnection sharedOnly = new NetConnection(0x100, tagNETCON_MEDIATYPE.NCM_LAN, true);
-			NetSharingManagerClass.Connections.AddRange(new object[] { open, halfOpen, host, sharedOnly });
+			NetConnection firewalledOnly = new NetConnection(0x400, tagNETCON_MEDIATYPE.NCM_LAN, true);
+			NetConnection neither = new NetConnection(0, tagNETCON_MEDIATYPE.NCM_LAN, true);
+			NetSharingManagerClass.Connections.AddRange(new object[] { open, halfOpen, host, firewalledOnly, neither });
 			try
 			{
 				using (new ServiceRun())
@@ -190,7 +204,8 @@ namespace SmartSystemsSnmpService.Tests
 					Assert.Equal(new string[] { "17:161:True", "17:162:True" }, Mappings(open));
 					Assert.Equal(new string[] { "17:161:False", "17:162:True" }, Mappings(halfOpen));
 					Assert.Empty(Mappings(host));
-					Assert.Empty(Mappings(sharedOnly));
+					Assert.Equal(new string[] { "17:161:True", "17:162:True" }, Mappings(firewalledOnly));
+					Assert.Empty(Mappings(neither));
 				}
 			}
 			finally

@@ -82,10 +82,17 @@ namespace com.intermec.SmartSystem
 		private static void DeviceAddedWithInfo(System.Collections.IDictionary deviceDescriptor)
 		{
 			// The IP address is the device key; a repeat add for a known address is ignored, and
-			// the entry is stored before the SNMP query so a concurrent add is also ignored.
-			if(!deviceHash.Contains(deviceDescriptor["IP Address"]))
+			// the entry is stored before the SNMP query, in one step with the check, so a
+			// concurrent add is also ignored.
+			bool isNew;
+			lock(deviceHash.SyncRoot)
 			{
-				deviceHash[deviceDescriptor["IP Address"]]=deviceDescriptor;
+				isNew=!deviceHash.Contains(deviceDescriptor["IP Address"]);
+				if(isNew)
+					deviceHash[deviceDescriptor["IP Address"]]=deviceDescriptor;
+			}
+			if(isNew)
+			{
 				System.Console.WriteLine("Got a device added with info callback for {0}",(string)deviceDescriptor["IP Address"]);
 				try
 				{
@@ -114,9 +121,9 @@ namespace com.intermec.SmartSystem
 					deviceHash.Remove(deviceDescriptor["IP Address"]);
 					System.Console.WriteLine("Got an exception: {0}",e.ToString());
 				}
-				// Only a handler that set "Type" in SetupDevice keeps the device registered;
-				// otherwise it is dropped and may be added again later.
-				if (deviceDescriptor["Type"]==null)
+				// Only a device whose OID matched a handler keeps its entry; otherwise it is
+				// dropped and may be added again later.
+				if (deviceDescriptor[identityTypeKey]==null)
 					deviceHash.Remove(deviceDescriptor["IP Address"]);
 				
 			}
@@ -207,10 +214,11 @@ namespace com.intermec.SmartSystem
 			}
 
 			// Every device still in deviceHash is torn down through the handler stored when it was
-			// set up.
-			foreach(string deviceDescriptor in deviceHash.Keys)
+			// set up. A copy is enumerated, since the trap listener still adds and removes devices.
+			Hashtable devices=(Hashtable)deviceHash.Clone();
+			foreach(string deviceDescriptor in devices.Keys)
 			{
-				IDictionary device=(IDictionary)deviceHash[deviceDescriptor];
+				IDictionary device=(IDictionary)devices[deviceDescriptor];
 				((ShimHandlerInterface)device["HandlerObject"]).TeardownDevice(device);
 			}
 			trapHandler.StopListening();

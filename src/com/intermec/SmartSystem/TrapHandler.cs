@@ -69,7 +69,7 @@ namespace com.intermec.SmartSystem
 
 
                     // DeviceAdded is invoked without a null check; with no subscriber this throws,
-                    // and the catch below silently drops the trap.
+                    // and the catch below reports and drops the trap.
                     if (!deviceDictionary.Contains(evt.HostAddress))
                     {
                         DeviceAdded(evt.HostAddress);
@@ -134,9 +134,9 @@ namespace com.intermec.SmartSystem
                 }
    
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                Console.WriteLine("Got an exception: {0}", e.ToString());
             }
             finally
             {
