@@ -262,10 +262,10 @@ namespace SmartSystemsSnmpService
 			try 
 			{ 
 				//get registry values 
-				RegistryKey regKeyClient = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SERVER, true); 
-				if(regKeyClient != null) 
+				RegistryKey regKeyServer = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SERVER, true); 
+				if(regKeyServer != null) 
 				{ 
-					string strConnectionTimeout = (string)regKeyClient.GetValue(REGISTRY_VALUE_CONNECTION_TIMEOUT); 
+					string strConnectionTimeout = (string)regKeyServer.GetValue(REGISTRY_VALUE_CONNECTION_TIMEOUT); 
 					if(strConnectionTimeout != null && strConnectionTimeout != string.Empty) 
 					{ 
 						try 
@@ -281,7 +281,7 @@ namespace SmartSystemsSnmpService
 					} 
 					try 
 					{ 
-						Object oDebugLevel = regKeyClient.GetValue(REGISTRY_VALUE_DEBUG_LEVEL); 
+						Object oDebugLevel = regKeyServer.GetValue(REGISTRY_VALUE_DEBUG_LEVEL); 
 						// DebugLevel is read as a binary value, and only its first byte is used. A
 						// missing value or one of another type fails the cast and falls back to 0.
 						byte[] bytes = (byte[]) oDebugLevel; 
@@ -638,16 +638,16 @@ namespace SmartSystemsSnmpService
 				throw new ApplicationException("Malformed XML input file"); 
 			} 
 
-			XmlNodeList nl = xmldoc.DocumentElement.ChildNodes; 
-			foreach (XmlNode x in nl) 
+			XmlNodeList devicetypes = xmldoc.DocumentElement.ChildNodes; 
+			foreach (XmlNode device in devicetypes) 
 			{ 
-				if (x.Name != "device") 
+				if (device.Name != "device") 
 				{ 
 					throw new ApplicationException("Malformed XML input file"); 
 				} 
 				HandlerInfo hinfo = new HandlerInfo(); 
-				hinfo.oid = x.Attributes["oid"].Value; 
-				XmlNodeList children = x.ChildNodes; 
+				hinfo.oid = device.Attributes["oid"].Value; 
+				XmlNodeList children = device.ChildNodes; 
 				foreach (XmlNode child in children) 
 				{ 
 					switch(child.Name) 
@@ -854,20 +854,20 @@ namespace SmartSystemsSnmpService
 			if (deviceTypeHash[typename] != null) 
 				return deviceTypeHash[typename]; 
 			// Load the DLL 
-			Assembly a = Assembly.LoadFrom(assemblyname); 
+			Assembly assembly = Assembly.LoadFrom(assemblyname); 
 			// CreateInstance needs a public parameterless constructor and returns null when the
 			// type is absent.
-			object p = a.CreateInstance(typename); 
-			if (p == null) 
+			object handler = assembly.CreateInstance(typename); 
+			if (handler == null) 
 			{ 
 				throw new ApplicationException(string.Format("Type not found: {0}", typename)); 
 			} 
-			if ( !(p is com.intermec.SmartSystem.ShimHandlerInterface) ) 
+			if ( !(handler is com.intermec.SmartSystem.ShimHandlerInterface) ) 
 			{ 
 				throw new ApplicationException( string.Format("Class {0} does not implement ShimHandlerInterface", typename) ); 
 			} 
-			deviceTypeHash[typename] = p; 
-			return p; 
+			deviceTypeHash[typename] = handler; 
+			return handler; 
 		} 
 
 		// Opens up the Easy ADC SNMP and SNMP Trap ports in the firewall if it's on. 
@@ -952,10 +952,10 @@ namespace SmartSystemsSnmpService
 
 		private static void specifyCorrectWorkingDirectory() 
 		{ 
-			RegistryKey regKeyClient = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SERVER); 
-			if (regKeyClient != null) 
+			RegistryKey regKeyServer = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_SERVER); 
+			if (regKeyServer != null) 
 			{
-				string strCurrentDirectory = (string)regKeyClient.GetValue("RootPath"); 
+				string strCurrentDirectory = (string)regKeyServer.GetValue("RootPath"); 
 				if (strCurrentDirectory != null) 
 					System.IO.Directory.SetCurrentDirectory(strCurrentDirectory); 
 			}

@@ -205,20 +205,20 @@ namespace com.intermec.SmartSystem
 
 			// Event wiring comes before DiscoverDevices so devices found during discovery reach
 			// the callbacks.
-			foreach(string handler in deviceTypeHash.Keys)
+			foreach(string type in deviceTypeHash.Keys)
 			{
-				((ShimHandlerInterface)(deviceTypeHash[handler])).DeviceAdded+=new DeviceAddedDelegate(DeviceAdded);
-				((ShimHandlerInterface)(deviceTypeHash[handler])).DeviceAddedWithInfo+=new DeviceAddedWithInfoDelegate(DeviceAddedWithInfo);
-				((ShimHandlerInterface)(deviceTypeHash[handler])).DeviceUpdated+=new DeviceUpdateDelegate(DeviceUpdated);
-				((ShimHandlerInterface)(deviceTypeHash[handler])).DiscoverDevices();
+				((ShimHandlerInterface)(deviceTypeHash[type])).DeviceAdded+=new DeviceAddedDelegate(DeviceAdded);
+				((ShimHandlerInterface)(deviceTypeHash[type])).DeviceAddedWithInfo+=new DeviceAddedWithInfoDelegate(DeviceAddedWithInfo);
+				((ShimHandlerInterface)(deviceTypeHash[type])).DeviceUpdated+=new DeviceUpdateDelegate(DeviceUpdated);
+				((ShimHandlerInterface)(deviceTypeHash[type])).DiscoverDevices();
 			}
 
 			// Every device still in deviceHash is torn down through the handler stored when it was
 			// set up. A copy is enumerated, since the trap listener still adds and removes devices.
 			Hashtable devices=(Hashtable)deviceHash.Clone();
-			foreach(string deviceDescriptor in devices.Keys)
+			foreach(string ipAddress in devices.Keys)
 			{
-				IDictionary device=(IDictionary)devices[deviceDescriptor];
+				IDictionary device=(IDictionary)devices[ipAddress];
 				((ShimHandlerInterface)device["HandlerObject"]).TeardownDevice(device);
 			}
 			trapHandler.StopListening();
