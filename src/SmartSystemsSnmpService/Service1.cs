@@ -428,10 +428,8 @@ namespace SmartSystemsSnmpService
 						if(xmlNodeGroup != null) 
 						{ 
 							string strValue = xmlNodeGroup.InnerXml; 
-							string strName = xmlNodeGroup.Attributes["Name"].Value.ToString(); 
-							// The non-short-circuit & still works here because comparing null to
-							// Empty does not throw.
-							if(strValue != null & strValue != string.Empty) 
+							string strName = xmlNodeGroup.Attributes["Name"].Value; 
+							if(strValue != null && strValue != string.Empty) 
 							{ 
 								processEvent(strName, strValue); 
 							} 
@@ -615,11 +613,9 @@ namespace SmartSystemsSnmpService
 
 		private string generateAssetMessage(string type, string family, string model, string hardwareConfiguration, string uniqueId, string iqQueueName, string iqCoreName, int state, string reason, DateTime time, string ipAddress) 
 		{ 
-			string msg; 
 			// Values are XML-escaped, so a reason or identity value containing markup stays text.
 			// The time uses a fixed yyyy/MM/dd HH:mm:ss format, for example 2000/01/31 13:05:09.
-			msg = "<Subsystem Name=\"SS_Client\">\r\n\t<Group Name=\"Ready-to-Work\">\r\n\t\t<Field Name=\"State\">" + state + "</Field>\r\n\t\t<Field Name=\"Reason\">" + System.Security.SecurityElement.Escape(reason) + "</Field>\r\n\t\t<Field Name=\"Time\">" + time.ToString("yyyy/MM/dd HH:mm:ss") + "</Field>\r\n\t</Group>\r\n\t<Group Name=\"Identity\">\r\n\t\t<Field Name=\"Type\">" + System.Security.SecurityElement.Escape(type) + "</Field>\r\n\t\t<Field Name=\"Family\">" + System.Security.SecurityElement.Escape(family) + "</Field>\r\n\t\t<Field Name=\"Model\">" + System.Security.SecurityElement.Escape(model) + "</Field>\r\n\t\t<Field Name=\"HardwareConfiguration\">" + System.Security.SecurityElement.Escape(hardwareConfiguration) + "</Field>\r\n\t\t<Field Name=\"UniqueId\">" + System.Security.SecurityElement.Escape(uniqueId) + "</Field>\r\n\t\t<Field Name=\"IqQueueName\">" + System.Security.SecurityElement.Escape(iqQueueName) + "</Field>\r\n\t\t<Field Name=\"IqCoreName\">" + System.Security.SecurityElement.Escape(iqCoreName) + "</Field>\r\n        <Field Name=\"IPAddress\">" + System.Security.SecurityElement.Escape(ipAddress) + "</Field>\r\n\t</Group>\r\n</Subsystem>"; 
-			return msg; 
+			return "<Subsystem Name=\"SS_Client\">\r\n\t<Group Name=\"Ready-to-Work\">\r\n\t\t<Field Name=\"State\">" + state + "</Field>\r\n\t\t<Field Name=\"Reason\">" + System.Security.SecurityElement.Escape(reason) + "</Field>\r\n\t\t<Field Name=\"Time\">" + time.ToString("yyyy/MM/dd HH:mm:ss") + "</Field>\r\n\t</Group>\r\n\t<Group Name=\"Identity\">\r\n\t\t<Field Name=\"Type\">" + System.Security.SecurityElement.Escape(type) + "</Field>\r\n\t\t<Field Name=\"Family\">" + System.Security.SecurityElement.Escape(family) + "</Field>\r\n\t\t<Field Name=\"Model\">" + System.Security.SecurityElement.Escape(model) + "</Field>\r\n\t\t<Field Name=\"HardwareConfiguration\">" + System.Security.SecurityElement.Escape(hardwareConfiguration) + "</Field>\r\n\t\t<Field Name=\"UniqueId\">" + System.Security.SecurityElement.Escape(uniqueId) + "</Field>\r\n\t\t<Field Name=\"IqQueueName\">" + System.Security.SecurityElement.Escape(iqQueueName) + "</Field>\r\n\t\t<Field Name=\"IqCoreName\">" + System.Security.SecurityElement.Escape(iqCoreName) + "</Field>\r\n        <Field Name=\"IPAddress\">" + System.Security.SecurityElement.Escape(ipAddress) + "</Field>\r\n\t</Group>\r\n</Subsystem>"; 
 		} 
 
 		private void startSnmpCode() 
@@ -930,7 +926,7 @@ namespace SmartSystemsSnmpService
 								// The mapping is keyed by external port, so a UDP mapping on 161
 								// made by anything else is reused as is and no second one is
 								// added.
-								NETCONLib.INetSharingPortMapping pPortMapping = pConfig.AddPortMapping("EasyADC SNMP Port", 17, (ushort) SnmpPort, (ushort) SnmpPort, 0, "127.0.0.1", NETCONLib.tagICS_TARGETTYPE.ICSTT_IPADDRESS); 
+								NETCONLib.INetSharingPortMapping pPortMapping = pConfig.AddPortMapping("EasyADC SNMP Port", 17, SnmpPort, SnmpPort, 0, "127.0.0.1", NETCONLib.tagICS_TARGETTYPE.ICSTT_IPADDRESS); 
 								if (pPortMapping != null) 
 								{ 
 									pPortMapping.Enable(); 
@@ -938,7 +934,7 @@ namespace SmartSystemsSnmpService
 							} 
 							if (!snmptrapalreadymapped) 
 							{ 
-								NETCONLib.INetSharingPortMapping pPortMapping = pConfig.AddPortMapping("EasyADC SNMP Trap Port", 17, (ushort) TrapPort, (ushort) TrapPort, 0, "127.0.0.1", NETCONLib.tagICS_TARGETTYPE.ICSTT_IPADDRESS); 
+								NETCONLib.INetSharingPortMapping pPortMapping = pConfig.AddPortMapping("EasyADC SNMP Trap Port", 17, TrapPort, TrapPort, 0, "127.0.0.1", NETCONLib.tagICS_TARGETTYPE.ICSTT_IPADDRESS); 
 								if (pPortMapping != null) 
 								{ 
 									pPortMapping.Enable(); 

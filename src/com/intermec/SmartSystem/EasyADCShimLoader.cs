@@ -93,7 +93,7 @@ namespace com.intermec.SmartSystem
 			}
 			if(isNew)
 			{
-				System.Console.WriteLine("Got a device added with info callback for {0}",(string)deviceDescriptor["IP Address"]);
+				System.Console.WriteLine("Got a device added with info callback for {0}",deviceDescriptor["IP Address"]);
 				try
 				{
 					string[] sysGroup = Mib2SystemData.GetSystemGroupInfo((string)deviceDescriptor["IP Address"], "public");
@@ -132,11 +132,11 @@ namespace com.intermec.SmartSystem
 		{
 			// Assumes the handler stored the ready-to-work state as a boxed int; any other type
 			// makes this cast throw.
-			System.Console.WriteLine("Got a device updated callback for {0} with state {1}",(string)deviceDescriptor["IP Address"],(int)deviceDescriptor[rtwStateKey]);
+			System.Console.WriteLine("Got a device updated callback for {0} with state {1}",deviceDescriptor["IP Address"],(int)deviceDescriptor[rtwStateKey]);
 		}
 		private static void DeviceRemoved(System.Collections.IDictionary deviceDescriptor)
 		{
-			System.Console.WriteLine("Got a device removed callback for {0}",(string)deviceDescriptor["IP Address"]);
+			System.Console.WriteLine("Got a device removed callback for {0}",deviceDescriptor["IP Address"]);
 		}
 		[STAThread]
 		static void dummyMain(string[] args)
